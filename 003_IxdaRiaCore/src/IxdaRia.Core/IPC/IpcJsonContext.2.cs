@@ -1,0 +1,30 @@
+using System.Text.Json.Serialization;
+using IxdaRia.Core.Models;
+using System.Collections.Generic;
+
+namespace IxdaRia.Core.IPC;
+
+[JsonSerializable(typeof(IpcMessage))]
+[JsonSerializable(typeof(IpcResponse))]
+[JsonSerializable(typeof(AudioEnhancementSettings))]
+[JsonSerializable(typeof(EqualizerPreset))]
+[JsonSerializable(typeof(List<EqualizerPreset>))]
+[JsonSerializable(typeof(List<EqualizerBand>))]
+[JsonSerializable(typeof(List<AudioSessionInfo>))]
+[JsonSerializable(typeof(List<AudioDeviceInfo>))]
+[JsonSerializable(typeof(Dictionary<string, EqualizerPreset>))]
+[JsonSerializable(typeof(Dictionary<string, System.DateTime>))]
+[JsonSerializable(typeof(AudioDeviceInfo))]
+[JsonSerializable(typeof(DeviceProfile))]
+[JsonSerializable(typeof(AudioLevelData))]
+[JsonSerializable(typeof(BandGainPayload))]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(object))]
+[JsonSerializable(typeof(string))]
+[JsonSerializable(typeof(bool))]
+[JsonSerializable(typeof(float))]
+[JsonSerializable(typeof(int))]
+[JsonSerializable(typeof(uint))]
+internal partial class IpcJsonContext : JsonSerializerContext
+{
+}

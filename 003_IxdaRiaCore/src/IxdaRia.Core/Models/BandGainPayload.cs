@@ -1,0 +1,7 @@
+namespace IxdaRia.Core.Models;
+
+public class BandGainPayload
+{
+    public int BandIndex { get; set; }
+    public float GainDb { get; set; }
+}
