@@ -8,6 +8,8 @@ namespace IxdaRia.Service.Presets;
 
 public class PresetManager : IPresetManager
 {
+    public static string FlatPresetId => DefaultPresets.Flat.Id;
+
     private readonly string _presetsDir;
     private readonly List<EqualizerPreset> _builtInPresets;
     private readonly List<EqualizerPreset> _customPresets = new();

@@ -171,6 +171,7 @@ public class CommandHandler
                 IpcCommand.GetStatus => HandleGetStatus(message),
                 IpcCommand.GetActiveDevice => HandleGetActiveDevice(message),
                 IpcCommand.SetPreset => HandleSetPreset(message),
+                IpcCommand.SetActivePreset => HandleSetActivePreset(message),
                 IpcCommand.SetBandGain => HandleSetBandGain(message),
                 IpcCommand.SetAllBands => HandleSetAllBands(message),
                 IpcCommand.SetMasterGain => HandleSetMasterGain(message),

@@ -29,7 +29,7 @@ public class VirtualCableManager
     private readonly ILogger<VirtualCableManager> _logger;
 
     // Known virtual cable driver names/patterns (lower case)
-    private static readonly string[] VirtualCableKeywords = new[]
+    internal static readonly string[] VirtualCableKeywords = new[]
     {
         "cable output", "cable input",         // VB-Audio Virtual Cable
         "vb-audio", "voicemeeter",             // Generic VB, VoiceMeeter

@@ -14,12 +14,24 @@ public static class ProcessLoopback
     public const int PROCESS_LOOPBACK_MODE_INCLUDE_TARGET_PROCESS_TREE = 0;
     public const int PROCESS_LOOPBACK_MODE_EXCLUDE_TARGET_PROCESS_TREE = 1;
 
+    public enum AUDIOCLIENT_ACTIVATION_TYPE
+    {
+        DEFAULT = AUDIOCLIENT_ACTIVATION_TYPE_DEFAULT,
+        PROCESS_LOOPBACK = AUDIOCLIENT_ACTIVATION_TYPE_PROCESS_LOOPBACK
+    }
+
+    public enum PROCESS_LOOPBACK_MODE
+    {
+        INCLUDE_TARGET_PROCESS_TREE = PROCESS_LOOPBACK_MODE_INCLUDE_TARGET_PROCESS_TREE,
+        EXCLUDE_TARGET_PROCESS_TREE = PROCESS_LOOPBACK_MODE_EXCLUDE_TARGET_PROCESS_TREE
+    }
+
     public const string VIRTUAL_AUDIO_DEVICE_PROCESS_LOOPBACK = "VAD\\Process_Loopback";
 
     [StructLayout(LayoutKind.Sequential)]
     public struct AUDIOCLIENT_ACTIVATION_PARAMS
     {
-        public int ActivationType;
+        public AUDIOCLIENT_ACTIVATION_TYPE ActivationType;
         public PROCESS_LOOPBACK_PARAMS ProcessLoopbackParams;
     }
 
@@ -27,7 +39,7 @@ public static class ProcessLoopback
     public struct PROCESS_LOOPBACK_PARAMS
     {
         public uint TargetProcessId;
-        public int ProcessLoopbackMode;
+        public PROCESS_LOOPBACK_MODE ProcessLoopbackMode;
     }
 
     [ComImport]

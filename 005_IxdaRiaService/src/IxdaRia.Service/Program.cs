@@ -1,0 +1,5 @@
+using IxdaRia.Service;
+
+var builder = Host.CreateApplicationBuilder(args);
+builder.Services.AddHostedService<AudioProcessingWorker>();
+builder.Build().Run();
