@@ -395,6 +395,7 @@ public class CommandHandler
             // Apply to Global controller
             if (_globalState.Bands != null && command.BandIndex >= 0 && command.BandIndex < _globalState.Bands.Count)
             {
+                _globalState.Bands = [.. _globalState.Bands]; // a copy: the list may be the active preset's own bands
                 _globalState.Bands[command.BandIndex] = new EqualizerBand(
                     _globalState.Bands[command.BandIndex].Frequency,
                     command.GainDb,
@@ -727,6 +728,7 @@ public class CommandHandler
     {
         if (message.TargetProcessId == 0)
         {
+            _pipeline.GlobalFftAnalyzer?.ComputeSpectrum(); // measures the peak and RMS read below
             var globalData = new AudioLevelData
             {
                 ProcessId = 0,
@@ -739,7 +741,6 @@ public class CommandHandler
 
             if (_pipeline.GlobalFftAnalyzer != null)
             {
-                _pipeline.GlobalFftAnalyzer.ComputeSpectrum();
                 globalData.SpectrumData = _pipeline.GlobalFftAnalyzer.GetDisplaySpectrum(64);
             }
 
