@@ -27,6 +27,17 @@ internal sealed class ServiceHarness : IDisposable
         Handler = new CommandHandler(NullLogger<CommandHandler>.Instance, Pipeline, Devices, Presets, Settings);
     }
 
+    /// <summary>A pipeline for a process that plays audio handed in by the test.</summary>
+    public (ProcessPipeline Pipeline, FakeCapture Capture) StartPipeline(uint processId, string processName)
+    {
+        var pipeline = Pipeline.GetOrCreatePipeline(processId, processName);
+        var capture = new FakeCapture();
+        pipeline.Start(capture); // process loopback exists only on Windows
+        return (pipeline, capture);
+    }
+
+    public void StartAudio() => Pipeline.Start(Devices.GetMMDevice(TestSupport.CableId), Devices.GetDefaultMMDevice());
+
     public IpcResponse Send(IpcCommand command, object? payload = null, uint target = 0)
     {
         var message = new IpcMessage { Command = command, TargetProcessId = target };
