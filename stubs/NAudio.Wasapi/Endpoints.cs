@@ -12,6 +12,7 @@ internal sealed record Endpoint(string Id, string Name, DeviceState State, bool 
 {
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
+        ReadCommentHandling = JsonCommentHandling.Skip,
         Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
     };
 
