@@ -58,4 +58,14 @@ public class ControlPanelTests : IAsyncLifetime
         Assert.Equal(music.Bands.Select(b => b.Gain), bands.Select(b => b.Gain));
         Assert.Equal("Music", _viewModel.ActivePresetName);
     }
+
+    [Fact]
+    public async Task LoadAsync_names_the_preset_the_service_runs()
+    {
+        Assert.True(_service.Send(IpcCommand.SetPreset, _viewModel.Presets.Single(p => p.Name == "Gaming").Id).Success);
+
+        await _viewModel.LoadAsync();
+
+        Assert.Equal("Gaming", _viewModel.ActivePresetName);
+    }
 }

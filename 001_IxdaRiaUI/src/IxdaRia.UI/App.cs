@@ -22,6 +22,7 @@ public class App : Application
         _viewModel = new MainViewModel(_serviceClient);
         MainWindow = new Window { Title = "IxdaRia", Width = 900, Height = 650, DataContext = _viewModel };
         _trayIcon = new TrayIconService(MainWindow, _viewModel);
+        MainWindow.StateChanged += (_, _) => { if (MainWindow.WindowState == WindowState.Minimized) _trayIcon.MinimizeToTray(); };
         MainWindow.Show();
         _trayIcon.Show();
 

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxdaRia.Core.IPC;
@@ -30,7 +31,7 @@ public partial class MainViewModel(ServiceClient serviceClient) : ObservableObje
     /// <summary>Programs playing audio, after an "All programs" entry with process id 0.</summary>
     public ObservableCollection<AudioSessionInfo> ActivePrograms { get; } = [];
 
-    /// <summary>Loads the presets and the programs playing audio from the service.</summary>
+    /// <summary>Loads the presets, the programs playing audio and the active preset's name from the service.</summary>
     public async Task LoadAsync()
     {
         Presets.Clear();
@@ -41,6 +42,10 @@ public partial class MainViewModel(ServiceClient serviceClient) : ObservableObje
         ActivePrograms.Add(new AudioSessionInfo { ProcessName = "All programs" });
         foreach (var session in await serviceClient.SendAsync<List<AudioSessionInfo>>(IpcCommand.GetAudioSessions) ?? [])
             ActivePrograms.Add(session);
+
+        var status = await serviceClient.SendAsync<JsonElement?>(IpcCommand.GetStatus);
+        if (status?.TryGetProperty("PresetName", out var presetName) == true)
+            ActivePresetName = presetName.GetString() ?? string.Empty;
     }
 
     [RelayCommand]
