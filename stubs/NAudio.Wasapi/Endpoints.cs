@@ -53,7 +53,7 @@ public class MMDeviceCollection(List<MMDevice> devices) : IEnumerable<MMDevice>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public class MMDevice
+public class MMDevice : IDisposable
 {
     private AudioSessionManager? _sessionManager;
 
@@ -67,6 +67,9 @@ public class MMDevice
     public AudioSessionManager AudioSessionManager => _sessionManager ??= new AudioSessionManager(Endpoint.Processes ?? []);
 
     public override string ToString() => FriendlyName;
+
+    // The stand-in hands out one shared instance per endpoint, so there is nothing to release.
+    public void Dispose() { }
 }
 
 public class AudioClient(WaveFormat mixFormat) : IDisposable

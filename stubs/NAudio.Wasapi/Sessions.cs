@@ -41,7 +41,9 @@ public class SessionCollection(List<AudioSessionControl> sessions)
     public AudioSessionControl this[int index] => sessions[index];
 }
 
-public class AudioSessionControl(IAudioSessionControl audioSessionControl)
+public class AudioSessionControl(IAudioSessionControl audioSessionControl) : IDisposable
 {
     public uint GetProcessID => ((ProcessSession)audioSessionControl).ProcessId;
+
+    public void Dispose() { }
 }

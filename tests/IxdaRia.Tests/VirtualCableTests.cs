@@ -30,7 +30,7 @@ public class VirtualCableTests
     }
 
     [Fact]
-    public void Without_a_cable_setup_asks_for_the_driver_and_routing_fails()
+    public async Task Without_a_cable_setup_asks_for_the_driver_and_routing_fails()
     {
         var dir = Directory.CreateTempSubdirectory("ixdaria").FullName;
         File.WriteAllText(Path.Combine(dir, IpcTransport.DeviceHiddenFileName), $"[\"{TestSupport.CableId}\"]");
@@ -42,5 +42,6 @@ public class VirtualCableTests
         var routing = manager.ConfigureRouting();
         Assert.False(routing.Success);
         Assert.True(routing.RequiresInstall);
+        Assert.False(await manager.InstallVirtualCableSilentlyAsync()); // no installer ships beside the program
     }
 }

@@ -12,18 +12,21 @@ public class ApplicationAudioSessionManager
     public List<AudioSessionInfo> GetActiveAudioSessions()
     {
         using var enumerator = new MMDeviceEnumerator();
-        var sessionManager = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioSessionManager;
+        using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        var sessionManager = device.AudioSessionManager;
         sessionManager.RefreshSessions();
 
         var sessions = new List<AudioSessionInfo>();
         for (int i = 0; i < sessionManager.Sessions.Count; i++)
         {
-            uint pid = sessionManager.Sessions[i].GetProcessID;
+            using var session = sessionManager.Sessions[i];
+            uint pid = session.GetProcessID;
             if (pid == 0) continue; // system sounds
             try
             {
                 // The same name AudioPipeline gives the process's pipeline: settings are keyed by it.
-                sessions.Add(new AudioSessionInfo { ProcessId = pid, ProcessName = Process.GetProcessById((int)pid).ProcessName });
+                using var process = Process.GetProcessById((int)pid);
+                sessions.Add(new AudioSessionInfo { ProcessId = pid, ProcessName = process.ProcessName });
             }
             catch (ArgumentException)
             {

@@ -27,6 +27,7 @@ public class AudioPipeline : IDisposable
     private MixingSampleProvider?      _mixer;
     private FftAnalyzer?               _globalFftAnalyzer;
     private volatile bool              _isRunning = false;
+    private int                        _restartPending;   // 1 while a delayed restart waits
 
     // Per-process pipelines, keyed by process ID
     private readonly ConcurrentDictionary<uint, ProcessPipeline> _pipelines = [];
@@ -84,31 +85,35 @@ public class AudioPipeline : IDisposable
     /// </summary>
     public ProcessPipeline GetOrCreatePipeline(uint processId, string processName)
     {
-        return _pipelines.GetOrAdd(processId, pid =>
+        // One creation at a time: GetOrAdd alone may run the factory twice for the same process.
+        lock (_pipelines)
         {
-            var format   = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
-            var pipeline = new ProcessPipeline(pid, processName, format);
-
-            try
+            return _pipelines.GetOrAdd(processId, pid =>
             {
-                var capture = new ProcessLoopbackCapture(pid, format);
-                pipeline.Start(capture);
-                if (_mixer != null)
+                var format   = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
+                var pipeline = new ProcessPipeline(pid, processName, format);
+
+                try
                 {
-                    var mixerInput = pipeline.CaptureBuffer.ToSampleProvider();
-                    _mixerInputs[pid] = mixerInput;
-                    _mixer.AddMixerInput(mixerInput);
+                    var capture = new ProcessLoopbackCapture(pid, format);
+                    pipeline.Start(capture);
+                    if (_mixer != null)
+                    {
+                        var mixerInput = pipeline.CaptureBuffer.ToSampleProvider();
+                        _mixerInputs[pid] = mixerInput;
+                        _mixer.AddMixerInput(mixerInput);
+                    }
+                    pipeline.PipelineFailed += OnPipelineFailed;
+                    PipelineCreated?.Invoke(this, pipeline);
                 }
-                pipeline.PipelineFailed += OnPipelineFailed;
-                PipelineCreated?.Invoke(this, pipeline);
-            }
-            catch (Exception ex)
-            {
-                Error?.Invoke(this, $"SUBPIPELINE_FAIL|{processName}|{ex.Message}");
-            }
+                catch (Exception ex)
+                {
+                    Error?.Invoke(this, $"SUBPIPELINE_FAIL|{processName}|{ex.Message}");
+                }
 
-            return pipeline;
-        });
+                return pipeline;
+            });
+        }
     }
 
     /// <summary>
@@ -338,14 +343,18 @@ public class AudioPipeline : IDisposable
 
     private async Task RestartOnFailure()
     {
+        if (Interlocked.Exchange(ref _restartPending, 1) == 1) return;
         await Task.Delay(500);
-        Restart();
+        Interlocked.Exchange(ref _restartPending, 0);
+        if (_isRunning) Restart();
     }
 
     private async Task RestartAfterDelay()
     {
+        if (Interlocked.Exchange(ref _restartPending, 1) == 1) return;
         await Task.Delay(500);
-        Restart();
+        Interlocked.Exchange(ref _restartPending, 0);
+        if (_isRunning) Restart();
     }
 
     /// <summary>Calls <see cref="Stop"/> to release all resources.</summary>

@@ -50,7 +50,15 @@ public class ProcessLoopbackCapture : IWaveIn
     public ProcessLoopbackCapture(uint processId, WaveFormat captureFormat)
     {
         _waveFormat = captureFormat;
-        ActivateAudioClientAsync(processId).GetAwaiter().GetResult();
+        try
+        {
+            ActivateAudioClientAsync(processId).GetAwaiter().GetResult();
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     private async Task ActivateAudioClientAsync(uint processId)
@@ -179,6 +187,7 @@ public class ProcessLoopbackCapture : IWaveIn
         }
         catch (Exception ex)
         {
+            _isCapturing = false;
             _recordingStopped?.Invoke(this, new StoppedEventArgs(ex));
         }
     }

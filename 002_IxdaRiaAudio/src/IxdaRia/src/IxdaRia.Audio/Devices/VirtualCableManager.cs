@@ -231,7 +231,7 @@ public class VirtualCableManager
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var process = Process.Start(processInfo);
+            using var process = Process.Start(processInfo);
             if (process != null)
             {
                 await process.WaitForExitAsync();
@@ -338,7 +338,7 @@ public class VirtualCableManager
             if (exePath == null)
             {
                 _logger.LogWarning("VBCABLE_Setup_x64.exe not found.");
-                return true;
+                return false;
             }
 
             _logger.LogInformation("Found installer at: {Path}", exePath);
@@ -353,7 +353,7 @@ public class VirtualCableManager
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var process = Process.Start(processInfo);
+            using var process = Process.Start(processInfo);
             if (process != null)
             {
                 await process.WaitForExitAsync();

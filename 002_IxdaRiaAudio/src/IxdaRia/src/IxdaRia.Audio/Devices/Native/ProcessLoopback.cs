@@ -53,7 +53,7 @@ public static class ProcessLoopback
     }
 
     [ComImport]
-    [Guid("41D73520-2F8B-4993-9420-569A71E97619")]
+    [Guid("41D949AB-9862-444A-80F6-C261334DA5EB")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IActivateAudioInterfaceCompletionHandler
     {
