@@ -93,6 +93,17 @@ public class DspTests
         var compressor = new DynamicRangeCompressor { IsEnabled = true, ThresholdDb = -20, Ratio = 4 };
         Assert.True(GainAt(compressor, 1000, 0.9f) < 0.5f);
         Assert.Equal(1f, GainAt(compressor, 1000, 0.01f), 0.02f);
+
+        // Steady levels just inside and just above the soft knee's upper edge (-17 dB) are turned down alike.
+        float GainDbAt(float inputDb)
+        {
+            var level = MathF.Pow(10f, inputDb / 20f);
+            var buffer = Enumerable.Repeat(level, 96000).ToArray();
+            compressor.Reset();
+            compressor.Process(buffer, 2, SampleRate);
+            return 20f * MathF.Log10(buffer[^1] / level);
+        }
+        Assert.Equal(GainDbAt(-16.9f), GainDbAt(-17.1f), 0.2f);
     }
 
     [Fact]
@@ -108,6 +119,11 @@ public class DspTests
     {
         var gain = new GainController { GainDb = 6.02f, SoftClipEnabled = false };
         Assert.Equal(2f, GainAt(gain, 1000), 0.02f);
+
+        gain = new GainController { SoftClipEnabled = true };
+        float[] peaks = [0.94f, 0.96f, -0.96f];
+        gain.Process(peaks, 1, SampleRate);
+        Assert.Equal([0.94f, 0.9599f, -0.9599f], peaks.Select(v => MathF.Round(v, 4))); // soft clipping bends above 0.95, with no jump
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public class BassEnhancer : IDspProcessor
     private BiQuadFilter[]? _lowPassFilters;
     private BiQuadFilter[]? _lowShelfFilters;
     private int _channels;
+    private int _sampleRate;
 
     private float _cachedIntensity = -1f;
     private float _cachedFrequency = -1f;
@@ -58,7 +59,7 @@ public class BassEnhancer : IDspProcessor
 
     private void EnsureFilters(int channels, int sampleRate)
     {
-        if (_lowPassFilters != null && _channels == channels)
+        if (_lowPassFilters != null && _channels == channels && _sampleRate == sampleRate)
         {
             if (MathF.Abs(_cachedIntensity - Intensity) > 0.01f ||
                 MathF.Abs(_cachedFrequency - Frequency) > 0.01f)
@@ -75,6 +76,7 @@ public class BassEnhancer : IDspProcessor
         }
 
         _channels = channels;
+        _sampleRate = sampleRate;
         _cachedIntensity = Intensity;
         _cachedFrequency = Frequency;
 

@@ -83,7 +83,7 @@ public class DynamicRangeCompressor : IDspProcessor
             {
                 // Inside knee: smooth quadratic transition
                 float x = overThreshold + kneeHalf;
-                gainDb = (x * x) / (4f * KneeDb) * (1f - 1f / Ratio);
+                gainDb = (x * x) / (2f * KneeDb) * (1f - 1f / Ratio);
             }
 
             // Apply gain reduction + make-up gain to all channels in this frame

@@ -59,11 +59,11 @@ public class GainController : IDspProcessor
                 _currentGain += SmoothingAlpha * (_targetGain - _currentGain);
                 float sample = buffer[i] * _currentGain;
 
-                // Soft clip at +-0.95
+                // Soft clip at +-0.95: above it, the curve bends smoothly toward +-1
                 if (SoftClipEnabled)
                 {
                     if (sample > 0.95f || sample < -0.95f)
-                        sample = MathF.Tanh(sample);
+                        sample = MathF.CopySign(0.95f + 0.05f * MathF.Tanh((MathF.Abs(sample) - 0.95f) / 0.05f), sample);
                 }
 
                 buffer[i] = sample;

@@ -59,8 +59,9 @@ public class BiQuadFilter
         _b1 += SmoothingFactor * (_targetB1 - _b1);
         _b2 += SmoothingFactor * (_targetB2 - _b2);
 
-        if (MathF.Abs(_a0 - _targetA0) < 1e-08f &&
-            MathF.Abs(_b0 - _targetB0) < 1e-08f)
+        // Relative: near a coefficient's value, float steps stall about 1e-5 of it short of the target.
+        if (MathF.Abs(_a0 - _targetA0) < 1e-4f * MathF.Abs(_targetA0) &&
+            MathF.Abs(_b0 - _targetB0) < 1e-4f * MathF.Abs(_targetB0))
         {
             _b0 = _targetB0; _b1 = _targetB1; _b2 = _targetB2;
             _a0 = _targetA0; _a1 = _targetA1; _a2 = _targetA2;

@@ -56,17 +56,20 @@ public class FftAnalyzer
     public void AddSamples(ReadOnlySpan<float> buffer, int channels)
     {
         // Mix to mono if stereo/multi-channel
-        for (int i = 0; i < buffer.Length; i += channels)
+        lock (_lock)
         {
-            float mono = 0;
-            for (int ch = 0; ch < channels && i + ch < buffer.Length; ch++)
+            for (int i = 0; i < buffer.Length; i += channels)
             {
-                mono += buffer[i + ch];
-            }
-            mono /= channels;
+                float mono = 0;
+                for (int ch = 0; ch < channels && i + ch < buffer.Length; ch++)
+                {
+                    mono += buffer[i + ch];
+                }
+                mono /= channels;
             
-            _inputBuffer[_writeIndex] = mono;
-            _writeIndex = (_writeIndex + 1) % _fftSize;
+                _inputBuffer[_writeIndex] = mono;
+                _writeIndex = (_writeIndex + 1) % _fftSize;
+            }
         }
     }
 

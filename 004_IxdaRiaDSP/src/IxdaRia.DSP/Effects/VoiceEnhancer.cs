@@ -15,6 +15,7 @@ public class VoiceEnhancer : IDspProcessor
     private BiQuadFilter[]? _presenceFilters;
     private BiQuadFilter[]? _airFilters;
     private int _channels;
+    private int _sampleRate;
     
     public string Name => Loc.Get("Effect_VoiceEnhancer");
     public bool IsEnabled { get => _isEnabled; set => _isEnabled = value; }
@@ -47,7 +48,7 @@ public class VoiceEnhancer : IDspProcessor
 
     private void EnsureFilters(int channels, int sampleRate)
     {
-        if (_presenceFilters != null && _channels == channels) 
+        if (_presenceFilters != null && _channels == channels && _sampleRate == sampleRate)
         {
              // Re-calculate coefficients only if Intensity changed.
              if (MathF.Abs(_lastIntensity - Intensity) > 0.01f)
@@ -63,6 +64,7 @@ public class VoiceEnhancer : IDspProcessor
         }
 
         _channels = channels;
+        _sampleRate = sampleRate;
         _lastIntensity = Intensity;
         
         _presenceFilters = new BiQuadFilter[channels];
