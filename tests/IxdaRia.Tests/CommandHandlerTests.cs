@@ -149,6 +149,10 @@ public class CommandHandlerTests
         service.Send(IpcCommand.SetAllBands, Bands(0, 5));
         Assert.Equal(Gains(Bands(0, 5)), Gains(pipeline));
         Assert.Equal(Gains(Bands(0, 5)), Gains(new SettingsManager(service.Dir).Settings.ProcessLiveStates[ProcessState.DefaultKey].Bands));
+
+        service.Send(IpcCommand.ResetToFlat);
+        Assert.All(Gains(pipeline), g => Assert.Equal(0f, g));
+        Assert.All(Gains(new SettingsManager(service.Dir).Settings.ProcessLiveStates[ProcessState.DefaultKey].Bands), g => Assert.Equal(0f, g));
     }
 
     [Fact]
@@ -217,6 +221,7 @@ public class CommandHandlerTests
         Assert.Equal(2f, chain.Get<SmartVolume>()!.Intensity);
         Assert.Equal(-10.4f, chain.Get<SmartVolume>()!.TargetDb, 0.01f);
         Assert.Equal(-1f, chain.Get<Limiter>()!.CeilingDb);
+        Assert.Equal(7f, new SettingsManager(service.Dir).Settings.ProcessLiveStates[ProcessState.DefaultKey].Enhancements.BassBoost); // kept for a restart
     }
 
     [Fact]
@@ -226,6 +231,7 @@ public class CommandHandlerTests
         var (pipeline, _) = service.StartPipeline(Self, SelfName);
         service.Send(IpcCommand.SetAllBands, Bands(3, 6), Self);
         service.Send(IpcCommand.SetMasterGain, 2f, Self);
+        service.Send(IpcCommand.SetEnhancements, new AudioEnhancementSettings { StereoWideningEnabled = true, StereoWideningAmount = 8 }, Self);
 
         service.Send(IpcCommand.SaveCustomPreset, null, Self);
         Assert.Equal(Gains(Bands(3, 6)), Gains(service.Settings.Settings.ProcessLiveStates[SelfName].Bands));
@@ -237,10 +243,14 @@ public class CommandHandlerTests
         created(service.Pipeline, reborn);
         Assert.Equal(Gains(Bands(3, 6)), Gains(reborn));
         Assert.Equal(8f, reborn.DspChain.Get<GainController>()!.GainDb, 0.1f);
+        Assert.Equal(8f, reborn.DspChain.Get<StereoWidener>()!.Width);
+        Assert.False(reborn.DspChain.Get<VirtualSurround>()!.IsEnabled);
 
+        service.Send(IpcCommand.SetMute, true, Self);
         service.Send(IpcCommand.ResetProcessToGlobal, null, Self);
         Assert.False(service.Settings.Settings.ProcessLiveStates.ContainsKey(SelfName));
         Assert.All(Gains(pipeline), g => Assert.Equal(0f, g));
+        Assert.False(pipeline.IsMuted); // follows the global mute again
     }
 
     [Fact]

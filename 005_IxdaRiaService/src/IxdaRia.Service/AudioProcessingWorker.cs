@@ -22,6 +22,7 @@ namespace IxdaRia.Service;
 public class AudioProcessingWorker : BackgroundService
 {
     private readonly ILogger<AudioProcessingWorker> _logger;
+    private readonly ILoggerFactory _loggerFactory = LoggerFactory.Create(b => b.AddConsole()); // for the parts it creates
     private readonly string _settingsDir;
 
     private AudioPipeline? _pipeline;
@@ -62,7 +63,7 @@ public class AudioProcessingWorker : BackgroundService
 
                 await EnsureVirtualCableAsync();
 
-                _pipeServer = new PipeServer(LoggerFactory.Create(b => b.AddConsole()).CreateLogger<PipeServer>());
+                _pipeServer = new PipeServer(_loggerFactory.CreateLogger<PipeServer>());
                 _pipeServer.MessageReceived += OnMessageReceived;
                 _logger.LogInformation("IPC pipe server initialized");
 
@@ -147,7 +148,7 @@ public class AudioProcessingWorker : BackgroundService
 
         // IPC command handler
         _commandHandler = new CommandHandler(
-            LoggerFactory.Create(b => b.AddConsole()).CreateLogger<CommandHandler>(),
+            _loggerFactory.CreateLogger<CommandHandler>(),
             _pipeline,
             _deviceManager,
             _presetManager,
@@ -190,7 +191,7 @@ public class AudioProcessingWorker : BackgroundService
     {
         try
         {
-            var vcManager = new VirtualCableManager(_deviceManager!, LoggerFactory.Create(b => b.AddConsole()).CreateLogger<VirtualCableManager>());
+            var vcManager = new VirtualCableManager(_deviceManager!, _loggerFactory.CreateLogger<VirtualCableManager>());
             var vcStatus = vcManager.DetectVirtualCable();
 
             if (vcStatus.IsInstalled)
@@ -257,7 +258,7 @@ public class AudioProcessingWorker : BackgroundService
     {
         var settings = _settingsManager!.Settings;
         var runningProcessNames = new HashSet<string>(
-            Process.GetProcesses().Select(p => p.ProcessName),
+            Process.GetProcesses().Select(p => { using (p) return p.ProcessName; }),
             StringComparer.OrdinalIgnoreCase);
         var now = DateTime.UtcNow;
         var gracePeriod = TimeSpan.FromDays(14);
@@ -335,6 +336,7 @@ public class AudioProcessingWorker : BackgroundService
         _pipeServer?.Dispose();
 
         _logger.LogInformation("IxdaRia service stopped");
+        _loggerFactory.Dispose();
     }
 
     private void OnPipelineError(object? sender, string message)

@@ -165,16 +165,13 @@ public class PresetManager : IPresetManager
         catch { }
     }
 
+    /// <summary>Writes the preset's file; a failed write throws, so the caller reports it.</summary>
     private void SavePresetToFile(EqualizerPreset preset)
     {
-        try
-        {
-            var filePath = GetPresetFilePath(preset.Id);
-            if (filePath == null) return;
-            var json = JsonSerializer.Serialize(preset, IpcMessage.Options);
-            File.WriteAllText(filePath, json);
-        }
-        catch { }
+        var filePath = GetPresetFilePath(preset.Id);
+        if (filePath == null) return;
+        var json = JsonSerializer.Serialize(preset, IpcMessage.Options);
+        File.WriteAllText(filePath, json);
     }
 
     private string? GetPresetFilePath(string presetId)

@@ -339,6 +339,7 @@ public class CommandHandler
         var bass = pipeline.DspChain.Get<IxdaRia.DSP.Effects.BassEnhancer>();
         var voice = pipeline.DspChain.Get<IxdaRia.DSP.Effects.VoiceEnhancer>();
         var widener = pipeline.DspChain.Get<IxdaRia.DSP.Effects.StereoWidener>();
+        var surround = pipeline.DspChain.Get<IxdaRia.DSP.Effects.VirtualSurround>();
         var compressor = pipeline.DspChain.Get<IxdaRia.DSP.Effects.DynamicRangeCompressor>();
         var smart = pipeline.DspChain.Get<IxdaRia.DSP.Effects.SmartVolume>();
         var gain = pipeline.DspChain.Get<IxdaRia.DSP.Effects.GainController>();
@@ -356,7 +357,7 @@ public class CommandHandler
                 BassEnhancementFrequency = bass?.Frequency ?? 60f,
                 BassBoost = bass?.IsEnabled == true ? bass.Intensity : 0f,
                 Clarity = voice?.IsEnabled == true ? voice.Intensity : 0f,
-                Surround = widener?.IsEnabled == true ? widener.Width : 0f,
+                Surround = surround?.IsEnabled == true ? surround.Intensity : 0f,
                 StereoWideningAmount = widener?.IsEnabled == true ? widener.Width : 5f,
                 CompressionThreshold = compressor?.ThresholdDb ?? -20f,
                 CompressionRatio = compressor?.IsEnabled == true ? compressor.Ratio : 1f,
@@ -462,6 +463,18 @@ public class CommandHandler
         if (preset != null)
         {
             var flatBands = preset.Bands.Select(b => new EqualizerBand(b.Frequency, 0, b.Q)).ToList();
+            if (message.TargetProcessId == 0)
+            {
+                // Global target: flatten the global EQ and every non-linked pipeline, as SetAllBands does
+                _globalState.Bands = flatBands;
+                SavePersistedEqState();
+                foreach (var pipeline in _pipeline.GetAllPipelines())
+                {
+                    if (!_processLinkedPresets.Contains(pipeline.ProcessId))
+                        pipeline.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>()?.SetAllBands(flatBands);
+                }
+                return IpcResponse.Ok(message.MessageId);
+            }
             var eq = GetOrCreatePipelineForTarget(message, create: true)?.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>();
             eq?.SetAllBands(flatBands);
         }
@@ -548,6 +561,7 @@ public class CommandHandler
         if (message.TargetProcessId == 0)
         {
             _globalState.Enhancements = enhancements;
+            SavePersistedEqState();
 
             // Apply live updates to all non-linked pipelines
             foreach (var pipeline in _pipeline.GetAllPipelines())
@@ -595,6 +609,8 @@ public class CommandHandler
                     Enhancements = _globalState.Enhancements ?? new AudioEnhancementSettings()
                 };
                 pipeline.SwapParametersCleanly(() => ApplyPresetToPipeline(pipeline, defaults));
+                pipeline.IsBypassed = _globalState.IsBypassed;
+                pipeline.IsMuted = _globalState.IsMuted;
             }
 
             _settingsManager.Update(settings =>
@@ -631,7 +647,7 @@ public class CommandHandler
         }
         else
         {
-            var loggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
+            using var loggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
             var captureDevice = new VirtualCableManager(_deviceManager, loggerFactory.CreateLogger<VirtualCableManager>()).GetVirtualCableDevice()
                 ?? _deviceManager.GetDefaultMMDevice();
             _pipeline.Start(captureDevice, device);
@@ -651,7 +667,8 @@ public class CommandHandler
         var presetId = message.GetPayload<string>();
         if (!string.IsNullOrEmpty(presetId))
         {
-            _presetManager.SetActivePreset(presetId);
+            if (!_presetManager.SetActivePreset(presetId))
+                return IpcResponse.Fail(message.MessageId, "Preset not found.");
             return IpcResponse.Ok(message.MessageId);
         }
         return IpcResponse.Fail(message.MessageId, "Missing Preset ID.");

@@ -31,7 +31,7 @@ public class PipeServer : IDisposable
     /// </summary>
     public async Task StartAsync(CancellationToken cancellation)
     {
-        var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, _cts.Token);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, _cts.Token);
         _logger.LogInformation(LogMessages.PipeServerStarting, PipeName);
 
         while (!linked.Token.IsCancellationRequested)
@@ -45,7 +45,15 @@ public class PipeServer : IDisposable
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
 
-                await pipe.WaitForConnectionAsync(linked.Token);
+                try
+                {
+                    await pipe.WaitForConnectionAsync(linked.Token);
+                }
+                catch
+                {
+                    pipe.Dispose();
+                    throw;
+                }
                 _logger.LogInformation(LogMessages.ControlPanelConnected);
 
                 var client = new ClientConnection(pipe);
