@@ -181,10 +181,13 @@ public class TrayIconService : IDisposable
         _presetSeparator!.Text = "Active: " + _viewModel.ActivePresetName;
     }
 
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
+
     private static Icon CreateAppIcon()
     {
         // Create a simple icon programmatically
-        var bmp = new System.Drawing.Bitmap(32, 32);
+        using var bmp = new System.Drawing.Bitmap(32, 32);
         using var g = System.Drawing.Graphics.FromImage(bmp);
         using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(124, 58, 237)); // Violet
         g.FillEllipse(brush, 1, 1, 30, 30);
@@ -192,7 +195,10 @@ public class TrayIconService : IDisposable
         using var font = new System.Drawing.Font("Segoe UI", 14, System.Drawing.FontStyle.Bold);
         var sf = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center };
         g.DrawString("⚡", font, textBrush, new System.Drawing.RectangleF(0, 0, 32, 32), sf);
-        return Icon.FromHandle(bmp.GetHicon());
+        var hIcon = bmp.GetHicon();
+        var icon = (Icon)Icon.FromHandle(hIcon).Clone(); // a copy that owns its handle, released with the icon
+        DestroyIcon(hIcon);
+        return icon;
     }
 
     /// <summary>Dark themed renderer for the context menu.</summary>
@@ -232,6 +238,7 @@ public class TrayIconService : IDisposable
     public void Dispose()
     {
         _trayIcon.Visible = false;
+        _trayIcon.Icon?.Dispose();
         _trayIcon.Dispose();
         _contextMenu.Dispose();
     }
