@@ -341,13 +341,7 @@ public class AudioPipeline : IDisposable
         Start(captureDev, outDev);
     }
 
-    private async Task RestartOnFailure()
-    {
-        if (Interlocked.Exchange(ref _restartPending, 1) == 1) return;
-        await Task.Delay(500);
-        Interlocked.Exchange(ref _restartPending, 0);
-        if (_isRunning) Restart();
-    }
+    private Task RestartOnFailure() => RestartAfterDelay();
 
     private async Task RestartAfterDelay()
     {

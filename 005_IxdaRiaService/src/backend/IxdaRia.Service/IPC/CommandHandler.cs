@@ -433,18 +433,7 @@ public class CommandHandler
 
         if (message.TargetProcessId == 0)
         {
-            // Apply to Global controller
-            _globalState.Bands = bands;
-            SavePersistedEqState();
-
-            // Propagate to all non-linked active processes
-            foreach (var pipeline in _pipeline.GetAllPipelines())
-            {
-                if (!_processLinkedPresets.Contains(pipeline.ProcessId))
-                {
-                    pipeline.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>()?.SetAllBands(bands);
-                }
-            }
+            SetGlobalBands(bands);
         }
         else
         {
@@ -457,6 +446,22 @@ public class CommandHandler
         return IpcResponse.Ok(message.MessageId);
     }
 
+    private void SetGlobalBands(List<EqualizerBand> bands)
+    {
+        // Apply to Global controller
+        _globalState.Bands = bands;
+        SavePersistedEqState();
+
+        // Propagate to all non-linked active processes
+        foreach (var pipeline in _pipeline.GetAllPipelines())
+        {
+            if (!_processLinkedPresets.Contains(pipeline.ProcessId))
+            {
+                pipeline.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>()?.SetAllBands(bands);
+            }
+        }
+    }
+
     private IpcResponse HandleResetToFlat(IpcMessage message)
     {
         var preset = _presetManager.GetActivePreset();
@@ -465,14 +470,7 @@ public class CommandHandler
             var flatBands = preset.Bands.Select(b => new EqualizerBand(b.Frequency, 0, b.Q)).ToList();
             if (message.TargetProcessId == 0)
             {
-                // Global target: flatten the global EQ and every non-linked pipeline, as SetAllBands does
-                _globalState.Bands = flatBands;
-                SavePersistedEqState();
-                foreach (var pipeline in _pipeline.GetAllPipelines())
-                {
-                    if (!_processLinkedPresets.Contains(pipeline.ProcessId))
-                        pipeline.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>()?.SetAllBands(flatBands);
-                }
+                SetGlobalBands(flatBands);
                 return IpcResponse.Ok(message.MessageId);
             }
             var eq = GetOrCreatePipelineForTarget(message, create: true)?.DspChain.Get<IxdaRia.DSP.Filters.CascadingEqualizer>();
