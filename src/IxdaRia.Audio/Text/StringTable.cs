@@ -10,7 +10,7 @@ internal static class StringTable
     public static string GetText83() => ProcessLoopback.VIRTUAL_AUDIO_DEVICE_PROCESS_LOOPBACK;
 
     /// <summary>The IAudioCaptureClient interface id.</summary>
-    public static string GetText84() => typeof(IStreamInfo).GUID.ToString();
+    public static string GetText84() => typeof(IAudioCaptureClient).GUID.ToString();
 
     public static string GetText85() => "Process loopback activation failed";
 }

@@ -16,7 +16,7 @@ using Text;
 public class ProcessLoopbackCapture : IWaveIn
 {
     private IAudioClient? _audioClient;
-    private IStreamInfo? _captureClient;
+    private IAudioCaptureClient? _captureClient;
     private WaveFormat _waveFormat;
     private Thread? _captureThread;
     private bool _isCapturing;
@@ -122,7 +122,7 @@ public class ProcessLoopbackCapture : IWaveIn
 
                 // Obtain the capture client from the audio client
                 _audioClient.GetService(new Guid(StringTable.GetText84()), out object captureClientObj);
-                _captureClient = (IStreamInfo)captureClientObj;
+                _captureClient = (IAudioCaptureClient)captureClientObj;
             }
             finally
             {
@@ -194,10 +194,10 @@ public class ProcessLoopbackCapture : IWaveIn
 
     private void ReadAllAvailableFrames(int frameSize)
     {
-        _captureClient!.GetStreamFlags(out int nextPacketFrames);
+        _captureClient!.GetNextPacketSize(out int nextPacketFrames);
         while (nextPacketFrames != 0)
         {
-            _captureClient.GetStreamInfo(out nint ppData, out int numFramesToRead, out AudioClientBufferFlags flags, out long _, out long _);
+            _captureClient.GetBuffer(out nint ppData, out int numFramesToRead, out AudioClientBufferFlags flags, out long _, out long _);
             int totalBytes = numFramesToRead * frameSize;
             if (totalBytes > 0)
             {
@@ -212,8 +212,8 @@ public class ProcessLoopbackCapture : IWaveIn
                 }
                 _dataAvailable?.Invoke(this, new WaveInEventArgs(buffer, totalBytes));
             }
-            _captureClient.SetStreamFlags(numFramesToRead);
-            _captureClient.GetStreamFlags(out nextPacketFrames);
+            _captureClient.ReleaseBuffer(numFramesToRead);
+            _captureClient.GetNextPacketSize(out nextPacketFrames);
         }
     }
 
