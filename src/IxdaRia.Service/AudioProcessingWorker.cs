@@ -93,7 +93,7 @@ public class AudioProcessingWorker : BackgroundService
 
         // Load presets
         _presetManager = new PresetManager(
-            Path.Combine(_settingsDir, IpcTransport.PresetsFileName));
+            Path.Combine(_settingsDir, IpcTransport.PresetsFolderName));
 
         // Initialize device manager
         _deviceManager = new AudioDeviceManager(

@@ -99,7 +99,7 @@ public class CommandHandlerTests
         Assert.True(service.Send(IpcCommand.CreateCustomPreset, JsonSerializer.Serialize(other, IpcMessage.Options)).Success);
         Assert.Equal("Invalid preset data.", service.Send(IpcCommand.CreateCustomPreset, JsonSerializer.Serialize(new EqualizerPreset { Name = " " })).Error);
 
-        var restarted = new PresetManager(Path.Combine(service.Dir, IpcTransport.PresetsFileName));
+        var restarted = new PresetManager(Path.Combine(service.Dir, IpcTransport.PresetsFolderName));
         Assert.Equal("Mine v2", restarted.GetPreset(mine.Id)!.Name);
         Assert.Equal(3f, restarted.GetPreset(mine.Id)!.Bands[2].Gain);
         Assert.NotNull(restarted.GetPreset(other.Id));
@@ -107,7 +107,7 @@ public class CommandHandlerTests
         Assert.Equal(mine.Id, service.Presets.GetActivePreset()!.Id);
         Assert.True(service.Send(IpcCommand.DeletePreset, mine.Id).Success);
         Assert.Equal(PresetManager.FlatPresetId, service.Presets.GetActivePreset()!.Id);
-        Assert.Null(new PresetManager(Path.Combine(service.Dir, IpcTransport.PresetsFileName)).GetPreset(mine.Id));
+        Assert.Null(new PresetManager(Path.Combine(service.Dir, IpcTransport.PresetsFolderName)).GetPreset(mine.Id));
     }
 
     [Fact]

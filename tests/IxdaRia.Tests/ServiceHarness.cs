@@ -22,7 +22,7 @@ internal sealed class ServiceHarness : IDisposable
     {
         Dir = dir ?? Directory.CreateTempSubdirectory("ixdaria").FullName;
         Settings = new SettingsManager(Dir);
-        Presets = new PresetManager(Path.Combine(Dir, IpcTransport.PresetsFileName));
+        Presets = new PresetManager(Path.Combine(Dir, IpcTransport.PresetsFolderName));
         Devices = new AudioDeviceManager(Path.Combine(Dir, IpcTransport.DeviceHiddenFileName));
         Handler = new CommandHandler(NullLogger<CommandHandler>.Instance, Pipeline, Devices, Presets, Settings);
     }

@@ -8,7 +8,7 @@ public static class IpcTransport
     public const string AppDataFolderName = "IxdaRia";
 
     /// <summary>Folder holding one JSON file per custom preset.</summary>
-    public const string PresetsFileName = "Presets";
+    public const string PresetsFolderName = "Presets";
 
     /// <summary>JSON list of device ids left out of the device list.</summary>
     public const string DeviceHiddenFileName = "hidden_devices.json";

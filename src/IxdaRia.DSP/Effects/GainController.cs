@@ -49,9 +49,9 @@ public class GainController : IDspProcessor
     {
         if (!IsEnabled) return;
         
-        bool originalSmoothingAlpha = SoftClipEnabled || MathF.Abs(_currentGain - _targetGain) > 1e-5f;
+        bool perSample = SoftClipEnabled || MathF.Abs(_currentGain - _targetGain) > 1e-5f;
 
-        if (originalSmoothingAlpha)
+        if (perSample)
         {
             // Per-sample smoothing
             for (int i = 0; i < buffer.Length; i++)

@@ -114,9 +114,9 @@ public class CascadingEqualizer : IDspProcessor
 
             for (int i = 0; i < buffer.Length; i++)
             {
-                int chanelIndex = i % channels;
+                int channelIndex = i % channels;
                 float sample = buffer[i];
-                int baseIndex = chanelIndex * _bandCount;
+                int baseIndex = channelIndex * _bandCount;
 
                 for (int b = 0; b < _bandCount; b++)
                     sample = _filters[baseIndex + b].Transform(sample);

@@ -10,7 +10,7 @@ namespace IxdaRia.Service.Settings;
 /// </summary>
 public class SettingsManager
 {
-    private readonly string _settingsDir;
+    private readonly string _settingsPath;
     private AppSettings _settings;
     private const string RunKeyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
     private const string AppName = "IxdaRia";
@@ -23,7 +23,7 @@ public class SettingsManager
     public SettingsManager(string settingsDir)
     {
         Directory.CreateDirectory(settingsDir);
-        _settingsDir = Path.Combine(settingsDir, IpcTransport.SettingsFileName);
+        _settingsPath = Path.Combine(settingsDir, IpcTransport.SettingsFileName);
         _settings = Load();
     }
 
@@ -36,13 +36,13 @@ public class SettingsManager
         {
             var options = IpcMessage.Options;
             var json = JsonSerializer.Serialize(_settings, options);
-            File.WriteAllText(_settingsDir, json);
+            File.WriteAllText(_settingsPath, json);
         }
         catch (Exception ex)
         {
             try
             {
-                var errPath = Path.Combine(Path.GetDirectoryName(_settingsDir) ?? string.Empty, "save_error.txt");
+                var errPath = Path.Combine(Path.GetDirectoryName(_settingsPath) ?? string.Empty, "save_error.txt");
                 File.WriteAllText(errPath, ex.ToString());
             }
             catch { }
@@ -100,9 +100,9 @@ public class SettingsManager
     {
         try
         {
-            if (File.Exists(_settingsDir))
+            if (File.Exists(_settingsPath))
             {
-                var json = File.ReadAllText(_settingsDir);
+                var json = File.ReadAllText(_settingsPath);
                 var options = IpcMessage.Options;
                 return JsonSerializer.Deserialize<AppSettings>(json, options) ?? new AppSettings();
             }

@@ -17,7 +17,7 @@ public class TrayIconService : IDisposable
     private readonly ContextMenuStrip _contextMenu;
     private ToolStripMenuItem? _bypassItem;
     private ToolStripMenuItem? _muteItem;
-    private ToolStripMenuItem? _presetSeparator;
+    private ToolStripMenuItem? _activePresetItem;
 
     public TrayIconService(System.Windows.Window mainWindow, MainViewModel viewModel)
     {
@@ -140,11 +140,11 @@ public class TrayIconService : IDisposable
         };
         menu.Items.Add(presetsMenu);
 
-        _presetSeparator = new ToolStripMenuItem("Active: " + _viewModel.ActivePresetName)
+        _activePresetItem = new ToolStripMenuItem("Active: " + _viewModel.ActivePresetName)
         {
             Enabled = false
         };
-        menu.Items.Add(_presetSeparator);
+        menu.Items.Add(_activePresetItem);
 
         menu.Items.Add(new ToolStripSeparator());
 
@@ -178,7 +178,7 @@ public class TrayIconService : IDisposable
 
     private void UpdatePresetDisplay()
     {
-        _presetSeparator!.Text = "Active: " + _viewModel.ActivePresetName;
+        _activePresetItem!.Text = "Active: " + _viewModel.ActivePresetName;
     }
 
     [DllImport("user32.dll")]
