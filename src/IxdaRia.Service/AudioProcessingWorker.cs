@@ -220,29 +220,26 @@ public class AudioProcessingWorker : BackgroundService
             if (origDefault is not null)
             {
                 _savedDefaultDevice = origDefault.ID;
+
+                // Determine target device: virtual cable (if installed) or real device
+                var targetDevice = vcManager.GetVirtualCableDevice() ?? origDefault;
+                var realOutput = vcManager.GetRealOutputDevice() ?? origDefault;
+                if (targetDevice is not null && targetDevice.ID != origDefault.ID)
                 {
-                    // Determine target device: virtual cable (if installed) or real device
-                    var targetDevice = vcManager.GetVirtualCableDevice() ?? origDefault;
-                    var realOutput = vcManager.GetRealOutputDevice() ?? origDefault;
-                    if (targetDevice is not null && targetDevice.ID != origDefault.ID)
-                    {
-                        _logger.LogInformation(" default audio → virtual cable (persistent until service stops)");
-                        _deviceManager.SetDefaultDevice(targetDevice.ID);
-                    }
-
-                    _logger.LogInformation("Audio routing: capture={Target} -> render={Render}",
-                        targetDevice.FriendlyName, realOutput.FriendlyName);
-                    _pipeline!.Start(targetDevice, realOutput);
-
-                    _logger.LogInformation("Audio pipeline started — system audio capture → DSP → virtual cable");
+                    _logger.LogInformation(" default audio → virtual cable (persistent until service stops)");
+                    _deviceManager.SetDefaultDevice(targetDevice.ID);
                 }
+
+                _logger.LogInformation("Audio routing: capture={Target} -> render={Render}",
+                    targetDevice.FriendlyName, realOutput.FriendlyName);
+                _pipeline!.Start(targetDevice, realOutput);
+
+                _logger.LogInformation("Audio pipeline started — system audio capture → DSP → virtual cable");
             }
             else
             {
                 _logger.LogWarning("No default audio device — pipeline not started");
             }
-
-            vcManager = null!;
         }
         catch (Exception ex)
         {

@@ -273,7 +273,6 @@ public class CommandHandler
             _globalState.Bands = preset.Bands;
             _globalState.Enhancements = preset.Enhancements;
             _globalState.MasterGain = preset.MasterGain;
-            _globalState.MasterGain = preset.MasterGain;
 
             // Update all non-linked pipelines
             foreach (var pipeline in _pipeline.GetAllPipelines())

@@ -34,8 +34,7 @@ public class SettingsManager
     {
         try
         {
-            var options = IpcMessage.Options;
-            var json = JsonSerializer.Serialize(_settings, options);
+            var json = JsonSerializer.Serialize(_settings, IpcMessage.Options);
             File.WriteAllText(_settingsPath, json);
         }
         catch (Exception ex)
@@ -103,8 +102,7 @@ public class SettingsManager
             if (File.Exists(_settingsPath))
             {
                 var json = File.ReadAllText(_settingsPath);
-                var options = IpcMessage.Options;
-                return JsonSerializer.Deserialize<AppSettings>(json, options) ?? new AppSettings();
+                return JsonSerializer.Deserialize<AppSettings>(json, IpcMessage.Options) ?? new AppSettings();
             }
         }
         catch

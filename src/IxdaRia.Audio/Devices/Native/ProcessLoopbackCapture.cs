@@ -80,7 +80,7 @@ public class ProcessLoopbackCapture : IWaveIn
         try
         {
             PropVariant activateParams = new PropVariant();
-            activateParams.VarType = 65; // VT_BLOB
+            activateParams.VarType = (short)VarEnum.VT_BLOB;
             activateParams.Blob.Size = (uint)Marshal.SizeOf(audioClientActivationParams);
             activateParams.Blob.Data = unmanagedParams;
 
@@ -89,20 +89,17 @@ public class ProcessLoopbackCapture : IWaveIn
 
             try
             {
-                ProcessLoopback.IActivateAudioInterfaceAsyncOperation activationOperation;
                 ProcessLoopback.ActivateAudioInterfaceAsync(
                     StringTable.GetText83(),
                     ProcessLoopback.IID_IAudioClient,
                     unmanagedActivateParams,
                     completionSource,
-                    out activationOperation
+                    out _
                 );
 
                 // Wait for activation to complete.
                 var activateResult = await completionSource.GetActivationTask().ConfigureAwait(false);
-
-                var audioClientObj = (object)activateResult!;
-                _audioClient = (IAudioClient)audioClientObj;
+                _audioClient = (IAudioClient)activateResult!;
 
                 // Initialize for event-driven loopback capture.
                 long hnsRequestedDuration = 10_000_000L; // 1s in 100ns increments
