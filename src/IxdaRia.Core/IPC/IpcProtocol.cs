@@ -17,7 +17,7 @@ public enum IpcCommand
     GetEqBandCount,
     GetBandGain,
     SetBandGain,
-    SetBandGains,        // Mock-mode batch: set all bands at once
+    SetBandGains,        // Sets all bands at once
     ResetEq,
     GetLoudness,
     GetMusicLoudness,
@@ -25,7 +25,7 @@ public enum IpcCommand
     SetBassRedirectionGain,
     GetAudioLevel,       // Returns real-time audio level data for VU meter
     ListDevices,         // Lists all active audio output devices
-    SetDefaultDevice,    // Rev. 1.8: changes default audio output device
+    SetDefaultDevice,    // Changes the default audio output device
     GetEqState,          // Returns current EQ state (type, bands, preset) for mode switching
     GetLoudnessConfig,   // Returns enhancement state (bass, clarity, spatial, etc.)
     SetLoudnessConfig,   // Sets all 5 enhancement parameters
